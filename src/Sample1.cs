@@ -32,15 +32,15 @@ namespace CSSample1 {
 				}
 				IFormat fa;
 				IField f;
-				FileStream  fs = new FileStream("image.txt", FileMode.Open, FileAccess.Read);
+				using FileStream  fs = new FileStream("image.txt", FileMode.Open, FileAccess.Read);
 				// image.txt is read in the system ANSI code page, one file name per line.
-				StreamReader sr = new StreamReader(fs, System.Text.Encoding.Default);
+				using StreamReader sr = new StreamReader(fs, System.Text.Encoding.Default);
 				string tifname;
 				int pagecnt;
 				while((tifname=sr.ReadLine()) != null) {
 					pagecnt = 1;
-					// Pages are numbered from 1, and this loop ends only when SetBitmap throws
-					// out-of-range, which happens after the last page of the file.
+					// Pages are numbered from 1, and this loop ends when SetBitmap throws:
+					// out-of-range after the last page of the file, or an error that skips the file.
 					while(true) {
 						try {
 							en.SetBitmap(tifname, pagecnt);
@@ -50,6 +50,7 @@ namespace CSSample1 {
 							if(ie.No == IDR_OUT_OF_RANGE)
 								break;
 							Console.WriteLine("例外が発生しました：Error No ={0:X}", ie.No);
+							break;
 						}
 						Console.WriteLine("-----" + tifname + "の" + pagecnt + "ページ-----");
 	

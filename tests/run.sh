@@ -39,9 +39,10 @@ check "in use" "SDKは使用中です"
 run none.fmt
 check "missing format" "Error No =601"
 
-printf 'none.tif\n' >image.txt
+printf 'none.tif\nother.jpg\n' >image.txt
 run one.fmt
-check "missing image ends the run" "Error No =606" 2
+check "missing image" "Error No =606"
+check "next file after a missing image" "^-----other.jpgの1ページ"
 
 rm image.txt
 run one.fmt
